@@ -27,7 +27,7 @@ public static class AppRestart
             }
         }
         else
-            CrashLog.Write("Не удалось перезапустить программу: путь процесса неизвестен");
+            StationLog.Write("Не удалось перезапустить программу: путь процесса неизвестен");
     }
 
     /// <summary>Старт процесса с обработкой ошибки (не найден, нет прав): записываем в журнал, без падения.</summary>
@@ -39,11 +39,11 @@ public static class AppRestart
             // running after the handle is closed.
             using var p = Process.Start(info);
             if (p is not null) return true;
-            CrashLog.Write($"Не удалось перезапустить программу {info.FileName}: процесс не создан");
+            StationLog.Write($"Не удалось перезапустить программу {info.FileName}: процесс не создан");
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException)
         {
-            CrashLog.Write($"Не удалось перезапустить программу {info.FileName}", e);
+            StationLog.Write($"Не удалось перезапустить программу {info.FileName}", e);
         }
         return false;
     }

@@ -42,7 +42,7 @@ public static class FileCopier
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            CrashLog.Write($"Не удалось открыть папку назначения {destRoot}", ex);
+            StationLog.Write($"Не удалось открыть папку назначения {destRoot}", ex);
             var errors = 0;
             var total = EnumerateDirectories(sourceRoot, () => errors++)
                 .Sum(dir => Directory.GetFiles(dir).Count(f => !Markers.IsService(Path.GetFileName(f))));
@@ -82,7 +82,7 @@ public static class FileCopier
                 {
                     // Нечитаемый каталог не должен обрывать копирование всего остального:
                     // потеряется только он, и то не бесследно — в счётчике ошибок.
-                    CrashLog.Write($"Не удалось прочитать каталог {dir}", ex);
+                    StationLog.Write($"Не удалось прочитать каталог {dir}", ex);
                     if (!Directory.Exists(sourceRoot))
                         throw new DeviceLostException(null);
                     walkErrors++;
@@ -98,7 +98,7 @@ public static class FileCopier
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    CrashLog.Write($"Не удалось создать папку назначения {destDir}", ex);
+                    StationLog.Write($"Не удалось создать папку назначения {destDir}", ex);
                     // Its files count as failed, but its subdirectories are still walked on their
                     // own.
                     failed += entries.Length;
@@ -162,7 +162,7 @@ public static class FileCopier
                         }
                         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
                         {
-                            CrashLog.Write($"Не скопирован файл {file} в {destDir}", ex);
+                            StationLog.Write($"Не скопирован файл {file} в {destDir}", ex);
                             if (!Directory.Exists(sourceRoot))
                                 throw new DeviceLostException(null);
                             failed++;
@@ -218,7 +218,7 @@ public static class FileCopier
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                CrashLog.Write($"Не удалось обойти каталог {dir}", ex);
+                StationLog.Write($"Не удалось обойти каталог {dir}", ex);
                 onError();
                 continue;
             }
