@@ -1,0 +1,187 @@
+using Microsoft.Data.Sqlite;
+using TelviRel.Services;
+
+namespace TelviRel.Tests;
+
+public sealed class DatabaseTests : IDisposable
+{
+    readonly TestArchive _archive = new();
+    string Db => _archive.DbPath;
+
+    /// <summary>Departments come from outside the station; here they are put into the table directly.</summary>
+    long Department(string name, long? parent)
+    {
+        using var db = StationDb.Open(Db);
+        return (long)db.Scalar("INSERT INTO departments (name, parent_id) VALUES ($n, $p) RETURNING id", ("$n", name), ("$p", parent))!;
+    }
+
+    long Employee(string name, string no, long? department)
+    {
+        var staff = new StaffDirectory(Db);
+        var id = staff.AddEmployee(name, no, "");
+        staff.UpdateEmployee(staff.FindByPersonnelNo(no)! with { DepartmentId = department });
+        return id;
+    }
+
+    long Camera(string serial, long? employee)
+    {
+        using var registry = new DeviceRegistry(Db);
+        var id = registry.Register(serial, serial + "-label", null).Id;
+        new StaffDirectory(Db).AssignDevice(id, employee);
+        return id;
+    }
+
+    string Collect(long camera, string name, DateTime at)
+    {
+        var path = TestArchive.Write(Path.Combine(_archive.Root, "cam" + camera, name), name);
+        new CollectionLog(Db).Record(camera, "/media/cam/" + name, path, name.Length, at, null, false, MediaKinds.FromPath(name));
+        return path;
+    }
+
+    [Fact]
+    public void CameraIsRegisteredRenamedAndListedWithEmployeeAndDepartmentPath()
+    {
+        var top = Department("Управление", null);
+        var nested = Department("Отдел", top);
+        Department("Отдел", Department("Филиал", null));
+        var employee = Employee("Иванов", "100", nested);
+        using var registry = new DeviceRegistry(Db);
+
+        var first = registry.Register("SN-1", "CAM", "FW-1");
+        var again = registry.Register("SN-1", "CAM-2", null);
+        Assert.Equal((first.Id, first.FirstSeen, "CAM-2", "FW-1"), (again.Id, again.FirstSeen, again.Label, again.FirmwareId));
+        registry.Rename(first.Id, " Камера 1 ");
+        new StaffDirectory(Db).AssignDevice(first.Id, employee);
+
+        var listed = Assert.Single(registry.ListDevices());
+        Assert.Equal(("Камера 1", "Иванов", employee), (listed.Name, listed.EmployeeName, listed.EmployeeId));
+        Assert.Equal("Управление / Отдел", new StaffDirectory(Db).DepartmentPath(listed.DepartmentId));
+        Assert.Equal(2, new StaffDirectory(Db).Departments().Select(d => new StaffDirectory(Db).DepartmentPath(d.Id))
+            .Where(p => p.EndsWith("Отдел")).Distinct().Count());
+
+        registry.Rename(first.Id, "");
+        new StaffDirectory(Db).AssignDevice(first.Id, null);
+        Assert.Equal(("", null), (registry.ListDevices()[0].Name, registry.ListDevices()[0].EmployeeName));
+    }
+
+    [Fact]
+    public void StaffAddedFoundUpdatedAndDeleted()
+    {
+        var staff = new StaffDirectory(Db);
+        var kept = staff.AddEmployee("Петров", "200", "+7 900");
+        var gone = staff.AddEmployee("Сидоров", "300", "");
+        Assert.Equal(kept, staff.FindByPersonnelNo(" 200 ")!.Id);
+        Assert.Null(staff.FindByPersonnelNo("999"));
+
+        staff.UpdateEmployee(staff.FindByPersonnelNo("200")! with { FullName = "Петров П.", PersonnelNo = "201" });
+        Assert.Equal(("Петров П.", "+7 900"), (staff.FindByPersonnelNo("201")!.FullName, staff.FindByPersonnelNo("201")!.Phone));
+
+        // One with files in the archive stays, inactive, so the archive still names him.
+        Collect(Camera("SN-1", kept), "a.mp4", DateTime.Now);
+        Camera("SN-2", gone);
+        staff.DeleteEmployee(gone);
+        staff.DeleteEmployee(kept);
+        Assert.Equal(["Петров П."], staff.Employees(onlyActive: false).Select(e => e.FullName));
+        Assert.Empty(staff.Employees(onlyActive: true));
+        using var registry = new DeviceRegistry(Db);
+        Assert.All(registry.ListDevices(), d => Assert.Null(d.EmployeeId));
+        Assert.Equal("Петров П.", new ArchiveSearch(Db).Find(new ArchiveFilter(), 10)[0].EmployeeName);
+    }
+
+    [Fact]
+    public void ArchiveFoundByEveryFilter()
+    {
+        var top = Department("Управление", null);
+        var ivanov = Employee("Иванов", "100", Department("Отдел", top));
+        var petrov = Employee("Петров", "200", Department("Склад", null));
+        var first = Camera("SN-1", ivanov);
+        var second = Camera("SN-2", petrov);
+        var now = DateTime.Now;
+        var video = Collect(first, "day.mp4", now);
+        Collect(first, "old.jpg", now.AddDays(-10));
+        var photo = Collect(second, "night.jpg", now);
+        File.Delete(Collect(second, "gone.mp4", now));
+        new CollectionLog(Db).SetImportant(photo, true);
+        var search = new ArchiveSearch(Db);
+        string[] Names(ArchiveFilter f) => search.Find(f, 10).Select(r => Path.GetFileName(r.File.DestPath)).Order().ToArray();
+
+        Assert.Equal(["day.mp4", "night.jpg", "old.jpg"], Names(new ArchiveFilter()));
+        Assert.Equal(["day.mp4", "night.jpg"], Names(new ArchiveFilter { CollectedFrom = now.AddDays(-1), CollectedTo = now.AddDays(1) }));
+        Assert.Equal(["night.jpg"], Names(new ArchiveFilter { FileName = "NIGHT" }));
+        Assert.Equal(["day.mp4", "old.jpg"], Names(new ArchiveFilter { EmployeeName = "иван" }));
+        Assert.Equal(["night.jpg"], Names(new ArchiveFilter { PersonnelNo = "200" }));
+        Assert.Equal(["day.mp4", "old.jpg"], Names(new ArchiveFilter { DepartmentId = top }));
+        Assert.Equal(["night.jpg", "old.jpg"], Names(new ArchiveFilter { Kind = MediaKind.Photo }));
+        Assert.Equal(["night.jpg"], Names(new ArchiveFilter { DeviceId = second }));
+        Assert.Equal(["night.jpg"], Names(new ArchiveFilter { ProtectedOnly = true }));
+        Assert.Single(search.Find(new ArchiveFilter(), 1));
+
+        var row = search.Find(new ArchiveFilter { FileName = "day" }, 10)[0];
+        Assert.Equal((MediaKind.Video, "SN-1-label", "Иванов", "100", "Управление / Отдел"),
+            (row.Kind, row.CameraName, row.EmployeeName, row.PersonnelNo, row.Department));
+        Assert.Equal([video], row.LoggedPaths);
+    }
+
+    [Fact]
+    public void ProtectAndNoteThroughLoggedPathThenDeleteSkipsProtected()
+    {
+        var camera = Camera("SN-1", null);
+        var kept = Collect(camera, "kept.mp4", DateTime.Now);
+        var removed = Collect(camera, "removed.mp4", DateTime.Now);
+        // The same file logged a second time under another spelling of its path.
+        var alias = Path.Combine(_archive.Root, "cam" + camera, ".", "kept.mp4");
+        new CollectionLog(Db).Record(camera, "/media/cam/kept.mp4", alias, 8, DateTime.Now.AddMinutes(-1), null, false, MediaKind.Video);
+        var search = new ArchiveSearch(Db);
+        var keptRow = search.Find(new ArchiveFilter { FileName = "kept" }, 10).Single();
+        Assert.Equal(2, keptRow.LoggedPaths.Count);
+
+        var log = new CollectionLog(Db);
+        log.SetImportant(alias, true);
+        log.SetNote(kept, "изъято");
+        keptRow = search.Find(new ArchiveFilter { FileName = "kept" }, 10).Single();
+        Assert.True(keptRow.File.Important);
+        Assert.Equal("изъято", keptRow.File.Note);
+
+        var result = search.Delete(search.Find(new ArchiveFilter(), 10));
+
+        Assert.Equal(new DeleteResult(1, 1, 0), result);
+        Assert.True(File.Exists(kept));
+        Assert.False(File.Exists(removed));
+        Assert.Equal([kept, alias], log.CollectedBetween(DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1), camera)
+            .Select(f => f.DestPath).Order().Reverse());
+    }
+
+    [Fact]
+    public void JournalReturnsEntriesBetweenDatesWithinLimit()
+    {
+        var log = new ActionLog(Db);
+        var before = DateTime.Now;
+        log.Write("сбор", "первая");
+        log.Write("сбор", "вторая");
+        log.Write("уборка", "третья");
+
+        Assert.Equal(["третья", "вторая"], log.Between(before, DateTime.Now, 2).Select(e => e.Message));
+        Assert.Empty(log.Between(before.AddDays(-2), before.AddDays(-1), 10));
+        Assert.Contains("уборка: третья", File.ReadAllText(Path.Combine(_archive.Root, StationLog.ArchiveName)));
+    }
+
+    [Fact]
+    public void ExportKeepsFilesAlreadyThereAndCountsMissing()
+    {
+        var source = TestArchive.Write(Path.Combine(_archive.Root, "a.mp4"), "new");
+        var other = TestArchive.Write(Path.Combine(_archive.Root, "x", "a.mp4"), "other");
+        var flash = Path.Combine(_archive.Folder, "flash");
+        TestArchive.Write(Path.Combine(flash, "a.mp4"), "old");
+
+        var result = FileExporter.Export([source, other, Path.Combine(_archive.Root, "missing.mp4")], flash);
+
+        Assert.Equal(new ExportResult(2, 1, 0, 8), result);
+        Assert.Equal(["old", "new", "other"], new[] { "a.mp4", "a_2.mp4", "a_3.mp4" }.Select(n => File.ReadAllText(Path.Combine(flash, n))));
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        _archive.Dispose();
+    }
+}
