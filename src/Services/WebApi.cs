@@ -686,7 +686,7 @@ public static class WebApi
         // exact id. Text "12" can pick a camera named Cam12 before the one with id 12.
         return registry.ListDevices().FirstOrDefault(d =>
             d.Name.Contains(wanted, StringComparison.OrdinalIgnoreCase) ||
-            d.FirmwareId.Contains(wanted, StringComparison.OrdinalIgnoreCase) ||
+            d.FirmwareId?.Contains(wanted, StringComparison.OrdinalIgnoreCase) == true ||
             d.Serial.Contains(wanted, StringComparison.OrdinalIgnoreCase) ||
             d.Id.ToString() == wanted)?.Id ?? -1;
     }

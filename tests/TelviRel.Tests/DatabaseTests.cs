@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using TelviRel.Services;
 
 namespace TelviRel.Tests;
@@ -8,43 +7,13 @@ public sealed class DatabaseTests : IDisposable
     readonly TestArchive _archive = new();
     string Db => _archive.DbPath;
 
-    /// <summary>Departments come from outside the station; here they are put into the table directly.</summary>
-    long Department(string name, long? parent)
-    {
-        using var db = StationDb.Open(Db);
-        return (long)db.Scalar("INSERT INTO departments (name, parent_id) VALUES ($n, $p) RETURNING id", ("$n", name), ("$p", parent))!;
-    }
-
-    long Employee(string name, string no, long? department)
-    {
-        var staff = new StaffDirectory(Db);
-        var id = staff.AddEmployee(name, no, "");
-        staff.UpdateEmployee(staff.FindByPersonnelNo(no)! with { DepartmentId = department });
-        return id;
-    }
-
-    long Camera(string serial, long? employee)
-    {
-        using var registry = new DeviceRegistry(Db);
-        var id = registry.Register(serial, serial + "-label", null).Id;
-        new StaffDirectory(Db).AssignDevice(id, employee);
-        return id;
-    }
-
-    string Collect(long camera, string name, DateTime at)
-    {
-        var path = TestArchive.Write(Path.Combine(_archive.Root, "cam" + camera, name), name);
-        new CollectionLog(Db).Record(camera, "/media/cam/" + name, path, name.Length, at, null, false, MediaKinds.FromPath(name));
-        return path;
-    }
-
     [Fact]
     public void CameraIsRegisteredRenamedAndListedWithEmployeeAndDepartmentPath()
     {
-        var top = Department("Управление", null);
-        var nested = Department("Отдел", top);
-        Department("Отдел", Department("Филиал", null));
-        var employee = Employee("Иванов", "100", nested);
+        var top = _archive.Department("Управление", null);
+        var nested = _archive.Department("Отдел", top);
+        _archive.Department("Отдел", _archive.Department("Филиал", null));
+        var employee = _archive.Employee("Иванов", "100", nested);
         using var registry = new DeviceRegistry(Db);
 
         var first = registry.Register("SN-1", "CAM", "FW-1");
@@ -77,8 +46,8 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal(("Петров П.", "+7 900"), (staff.FindByPersonnelNo("201")!.FullName, staff.FindByPersonnelNo("201")!.Phone));
 
         // One with files in the archive stays, inactive, so the archive still names him.
-        Collect(Camera("SN-1", kept), "a.mp4", DateTime.Now);
-        Camera("SN-2", gone);
+        _archive.Collect(_archive.Camera("SN-1", kept), "a.mp4", DateTime.Now);
+        _archive.Camera("SN-2", gone);
         staff.DeleteEmployee(gone);
         staff.DeleteEmployee(kept);
         Assert.Equal(["Петров П."], staff.Employees(onlyActive: false).Select(e => e.FullName));
@@ -91,16 +60,16 @@ public sealed class DatabaseTests : IDisposable
     [Fact]
     public void ArchiveFoundByEveryFilter()
     {
-        var top = Department("Управление", null);
-        var ivanov = Employee("Иванов", "100", Department("Отдел", top));
-        var petrov = Employee("Петров", "200", Department("Склад", null));
-        var first = Camera("SN-1", ivanov);
-        var second = Camera("SN-2", petrov);
+        var top = _archive.Department("Управление", null);
+        var ivanov = _archive.Employee("Иванов", "100", _archive.Department("Отдел", top));
+        var petrov = _archive.Employee("Петров", "200", _archive.Department("Склад", null));
+        var first = _archive.Camera("SN-1", ivanov);
+        var second = _archive.Camera("SN-2", petrov);
         var now = DateTime.Now;
-        var video = Collect(first, "day.mp4", now);
-        Collect(first, "old.jpg", now.AddDays(-10));
-        var photo = Collect(second, "night.jpg", now);
-        File.Delete(Collect(second, "gone.mp4", now));
+        var video = _archive.Collect(first, "day.mp4", now);
+        _archive.Collect(first, "old.jpg", now.AddDays(-10));
+        var photo = _archive.Collect(second, "night.jpg", now);
+        File.Delete(_archive.Collect(second, "gone.mp4", now));
         new CollectionLog(Db).SetImportant(photo, true);
         var search = new ArchiveSearch(Db);
         string[] Names(ArchiveFilter f) => search.Find(f, 10).Select(r => Path.GetFileName(r.File.DestPath)).Order().ToArray();
@@ -125,9 +94,9 @@ public sealed class DatabaseTests : IDisposable
     [Fact]
     public void ProtectAndNoteThroughLoggedPathThenDeleteSkipsProtected()
     {
-        var camera = Camera("SN-1", null);
-        var kept = Collect(camera, "kept.mp4", DateTime.Now);
-        var removed = Collect(camera, "removed.mp4", DateTime.Now);
+        var camera = _archive.Camera("SN-1", null);
+        var kept = _archive.Collect(camera, "kept.mp4", DateTime.Now);
+        var removed = _archive.Collect(camera, "removed.mp4", DateTime.Now);
         // The same file logged a second time under another spelling of its path.
         var alias = Path.Combine(_archive.Root, "cam" + camera, ".", "kept.mp4");
         new CollectionLog(Db).Record(camera, "/media/cam/kept.mp4", alias, 8, DateTime.Now.AddMinutes(-1), null, false, MediaKind.Video);
@@ -179,9 +148,5 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal(["old", "new", "other"], new[] { "a.mp4", "a_2.mp4", "a_3.mp4" }.Select(n => File.ReadAllText(Path.Combine(flash, n))));
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        _archive.Dispose();
-    }
+    public void Dispose() => _archive.Dispose();
 }

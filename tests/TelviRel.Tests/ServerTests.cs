@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using TelviRel.Services;
 
@@ -120,11 +119,7 @@ public sealed class ServerTests : IDisposable
         Assert.StartsWith($"сервер 127.0.0.1:{port} недоступен", await SqlProbe.CheckAsync("127.0.0.1", port, TimeSpan.FromSeconds(5)));
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        _archive.Dispose();
-    }
+    public void Dispose() => _archive.Dispose();
 }
 
 static class TestExtensions

@@ -1,4 +1,5 @@
 using TelviRel;
+using Microsoft.Data.Sqlite;
 using TelviRel.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +21,36 @@ public sealed class TestArchive : IDisposable
         Assert.True(settings.Save(replace: true));
     }
 
+    /// <summary>Departments come from outside the station; here they are put into the table directly.</summary>
+    public long Department(string name, long? parent)
+    {
+        using var db = StationDb.Open(DbPath);
+        return (long)db.Scalar("INSERT INTO departments (name, parent_id) VALUES ($n, $p) RETURNING id", ("$n", name), ("$p", parent))!;
+    }
+
+    public long Employee(string name, string no, long? department)
+    {
+        var staff = new StaffDirectory(DbPath);
+        var id = staff.AddEmployee(name, no, "");
+        staff.UpdateEmployee(staff.FindByPersonnelNo(no)! with { DepartmentId = department });
+        return id;
+    }
+
+    public long Camera(string serial, long? employee)
+    {
+        using var registry = new DeviceRegistry(DbPath);
+        var id = registry.Register(serial, serial + "-label", null).Id;
+        new StaffDirectory(DbPath).AssignDevice(id, employee);
+        return id;
+    }
+
+    public string Collect(long camera, string name, DateTime at)
+    {
+        var path = TestArchive.Write(Path.Combine(Root, "cam" + camera, name), name);
+        new CollectionLog(DbPath).Record(camera, "/media/cam/" + name, path, name.Length, at, null, false, MediaKinds.FromPath(name));
+        return path;
+    }
+
     /// <summary>Writes a file, creating its folders.</summary>
     public static string Write(string path, string text)
     {
@@ -30,6 +61,7 @@ public sealed class TestArchive : IDisposable
 
     public void Dispose()
     {
+        SqliteConnection.ClearAllPools();
         File.Delete(Settings.FilePath);
         File.Delete(StationLog.LocalPath);
         Directory.Delete(Folder, true);
