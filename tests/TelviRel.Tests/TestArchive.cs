@@ -2,9 +2,20 @@ using TelviRel;
 using Microsoft.Data.Sqlite;
 using TelviRel.Services;
 
+using Avalonia.Headless;
+
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestApplication(typeof(TelviRel.Tests.TestApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace TelviRel.Tests;
+
+/// <summary>The headless Avalonia application the tests run under (the panel reads its page through it).</summary>
+public static class TestApp
+{
+    public static Avalonia.AppBuilder BuildAvaloniaApp() =>
+        Avalonia.AppBuilder.Configure<Avalonia.Application>().UseHeadless(new Avalonia.Headless.AvaloniaHeadlessPlatformOptions());
+}
 
 /// <summary>A temp folder with an archive chosen in the station's settings; removed on dispose.</summary>
 public sealed class TestArchive : IDisposable

@@ -18,6 +18,8 @@ public sealed class WebPanelTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // The page is read through Avalonia's assets, which the headless application sets up on its first dispatch.
+        await Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WebPanelTests).Assembly).Dispatch(() => { }, default);
         var settings = Settings.Load();
         settings.WebPort = 0;
         settings.PasswordHash = PasswordGate.Hash("secret");
@@ -233,10 +235,18 @@ public sealed class WebPanelTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task PageAndItsFilesAreServed()
+    public async Task PageScriptsStylesAndFontAreServed()
     {
-        var page = await _anonymous.GetAsync("/");
-        Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
+        var page = await _anonymous.GetStringAsync("/");
+        var css = await _anonymous.GetStringAsync("/app.css");
+        var files = System.Text.RegularExpressions.Regex.Matches(page + css, @"(?:src=""|url\("")(/(?:js|fonts)/[^""]+)""")
+            .Select(m => m.Groups[1].Value).ToList();
+
+        Assert.Contains("/js/app.js", files);
+        Assert.Contains(files, f => f.StartsWith("/fonts/") && f.EndsWith(".ttf"));
+        foreach (var file in files)
+            Assert.True((await _anonymous.GetByteArrayAsync(file)).Length > 1000, file);
+        Assert.Contains("/api/search", await _anonymous.GetStringAsync("/js/app.js"));
         Assert.Equal(HttpStatusCode.NotFound, (await _anonymous.GetAsync("/js/missing.js")).StatusCode);
     }
 
