@@ -24,6 +24,9 @@ public sealed class WebPanel(string dbPath)
     /// <summary>Порт панели: пока она работает — фактически занятый, иначе из настроек.</summary>
     public static int Port(Settings settings) => _boundPort ?? settings.WebPort;
 
+    /// <summary>Сколько выданных ключей ещё действует.</summary>
+    public int KeysInUse => _keys.Count(k => DateTime.UtcNow - k.Value <= KeyLifetime);
+
     /// <summary>Запускает панель на всех адресах машины, с HTTPS на самоподписанном сертификате при WebSsl.</summary>
     public async Task StartAsync()
     {

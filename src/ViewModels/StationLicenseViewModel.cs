@@ -31,6 +31,8 @@ namespace TelviRel.ViewModels {
 			license?.InitializeAsync();
 			Refresh();
 		}
+		/// <summary>An operation left the licence active when it was not active before.</summary>
+		public event Action? Unlocked;
 		public bool CanActivateOnline => _license?.CanActivateOnline == true;
 		public bool IsAvailable => _license != null;
 		/// <summary>
@@ -110,11 +112,12 @@ namespace TelviRel.ViewModels {
 			if (_license == null || Busy) return;
 			Busy = true;
 			Message = "";
+			var wasActive = _license.Status.Active;
 			try { await operation(); }
 			catch (InvalidDataException ex) { Message = ex.Message; }
 			catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException) { Message = "Не удалось связаться с сервером. Проверьте сеть или используйте активацию через файл."; }
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException) { Message = "Не удалось открыть или сохранить файл. Проверьте права доступа и свободное место."; }
-			finally { Busy = false; Refresh(); }
+			finally { Busy = false; Refresh(); if (!wasActive && _license.Status.Active) Unlocked?.Invoke(); }
 		}
 	}
 }

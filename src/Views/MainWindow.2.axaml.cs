@@ -14,11 +14,10 @@ namespace TelviRel.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
+    void LogOpened()
     {
-        InitializeComponent();
-        AppLog.Info("Avalonia MainWindow opened");
-        AppLog.Info("MainWindow started");
+        StationLog.Write("Avalonia MainWindow opened");
+        StationLog.Write("MainWindow started");
     }
 
     // Card shown for a single bay: badge and code, device name, state, detail and progress.

@@ -19,8 +19,8 @@ public partial class MainWindow : Window
         row.Padding = new Thickness(12, 6, 12, 6);
         row.Margin = new Thickness(4, 3, 4, 3);
         row.MinHeight = 46;
-        row.Bind(Border.BackgroundProperty, new Binding("RowBackground"));
-        row.Bind(Border.BorderBrushProperty, new Binding("RowBorderBrush"));
+        row.Bind(Border.BackgroundProperty, new Binding("CardBackground"));
+        row.Bind(Border.BorderBrushProperty, new Binding("CardBorderBrush"));
 
         var grid = new Grid
         {
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         grid.Children.Add(badge);
 
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BayNumber"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("BayLabel"));
         badgeText.FontSize = 12;
         // Pulled as a resource observable so the heading font follows resource changes; the same
         // is done for the status text.
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(label, 1);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
         label.FontSize = 11;
         label.FontWeight = FontWeight.SemiBold;
         label.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -77,12 +77,12 @@ public partial class MainWindow : Window
         grid.Children.Add(statusBox);
 
         var statusText = new TextBlock();
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StateText"));
         statusText.Bind(TextBlock.FontFamilyProperty, statusText.GetResourceObservable("FontHeading"));
         statusText.FontWeight = FontWeight.ExtraBold;
         statusText.FontSize = 13;
         statusText.VerticalAlignment = VerticalAlignment.Center;
-        statusText.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+        statusText.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
         statusBox.Child = statusText;
 
         var progress = new ProgressBar();
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         progress.Maximum = 168;
         progress.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
         progress.Bind(ProgressBar.ForegroundProperty, new Binding("AccentBrush"));
-        progress.Bind(ProgressBar.BackgroundProperty, new Binding("TrackBrush"));
+        progress.Bind(ProgressBar.BackgroundProperty, new Binding("ProgressTrackBrush"));
         grid.Children.Add(progress);
 
         var info = new StackPanel
@@ -117,11 +117,11 @@ public partial class MainWindow : Window
         elapsed.FontSize = 11;
         elapsed.FontWeight = FontWeight.Bold;
         elapsed.HorizontalAlignment = HorizontalAlignment.Right;
-        elapsed.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+        elapsed.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
         info.Children.Add(elapsed);
 
         var detail = new TextBlock();
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("DetailText"));
         detail.FontSize = 11;
         detail.HorizontalAlignment = HorizontalAlignment.Right;
         // Matches the 140-wide last column so long detail text trims with an ellipsis rather than

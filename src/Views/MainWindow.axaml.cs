@@ -29,13 +29,9 @@ public partial class MainWindow : Window
         return grid;
     });
 
-    public MainWindow()
+    /// <summary>Tabs, bays, the lock and the exit path of the window, for its constructor.</summary>
+    void AttachTabs(MainWindowViewModel vm)
     {
-        InitializeComponent();
-
-        var vm = new MainWindowViewModel();
-        DataContext = vm;
-
         // Любое необработанное исключение в потоке интерфейса — показываем и не валим процесс.
         void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
@@ -44,31 +40,10 @@ public partial class MainWindow : Window
         }
         Dispatcher.UIThread.UnhandledException += OnUnhandledException;
 
-        // ---- Автовыход при бездействии ----------------------------------
-        // Любое нажатие клавиши / клик / прокрутка считаются активностью; окно сбрасывает таймер бездействия.
-        AddHandler(KeyDownEvent, (_, _) => vm.NoteActivity(), RoutingStrategies.Tunnel);
-        AddHandler(PointerPressedEvent, (_, _) => vm.NoteActivity(), RoutingStrategies.Tunnel);
-        AddHandler(PointerWheelChangedEvent, (_, _) => vm.NoteActivity(), RoutingStrategies.Tunnel);
-
-        // Колёсико над закрытым выпадающим списком прокручивает страницу, а не меняет выбранный пункт.
-        AddHandler(PointerWheelChangedEvent, (_, e) =>
-        {
-            // The closed-dropdown check lets an open list still scroll its own items; without
-            // marking the event handled, the ComboBox would change its selected item.
-            if (e.Source is Visual src && src.FindAncestorOfType<ComboBox>(true) is { IsDropDownOpen: false })
-            {
-                e.Handled = true;
-                var scroll = src.FindAncestorOfType<ScrollViewer>();
-                if (scroll != null)
-                    scroll.Offset = scroll.Offset.WithY(Math.Max(0, scroll.Offset.Y - e.Delta.Y * 48));
-            }
-        }, RoutingStrategies.Tunnel);
-
         // На вкладке «Аккаунт» пока фокус в полях ввода пароля — автовыход не нужен.
         AccountTab.GotFocus += (_, _) => vm.EditingAccount = true;
         AccountTab.LostFocus += (_, _) => vm.EditingAccount = false;
 
-        var exitAllowed = false;
         var tabs = this.FindControl<TabControl>("Tabs")!;
         var passwordBox = this.FindControl<TextBox>("PasswordBox")!;
         // Клик по порту открывает окно порта.
@@ -83,27 +58,14 @@ public partial class MainWindow : Window
         // The dispatcher handler is static and would keep this window and its view model alive
         // after closing, so it is detached here.
         Closed += (_, _) => { Dispatcher.UIThread.UnhandledException -= OnUnhandledException; vm.Dispose(); };
-        vm.CloseRequested += () =>
-        {
-            exitAllowed = true;
-            Close();
-        };
-        Closing += (_, e) =>
-        {
-            // Window closing is always cancelled and routed to the exit command; only
-            // CloseRequested sets this flag, so the next Close() goes through.
-            if (exitAllowed) return;
-            e.Cancel = true;
-            vm.ExitCommand.Execute(null);
-        };
-
         // Закрытые вкладки открываются только после ввода пароля.
         tabs.SelectionChanged += (_, e) =>
         {
             // SelectionChanged bubbles up from nested selectors inside the tab pages, so only
             // events raised by the tab control itself are handled here.
             if (!ReferenceEquals(e.Source, tabs)) return; // внутренние события заголовков
-            if (tabs.SelectedIndex > 0 && !vm.AccessAllowed)
+            // The access tab is where the password is entered, so it opens while locked.
+            if (tabs.SelectedIndex > 0 && tabs.SelectedItem != AccessTab && !vm.AccessAllowed)
             {
                 // Экран заблокирован — страницу сменит только пароль.
                 var wanted = tabs.SelectedIndex;
@@ -114,7 +76,7 @@ public partial class MainWindow : Window
                 vm.AskForTab(wanted);
                 return;
             }
-            vm.NoteActivity(); // смена вкладки тоже считается активностью
+            vm.Access.ReportActivity(); // смена вкладки тоже считается активностью
             vm.Devices.Reload(); // обновляется на каждом открытии вкладки
             vm.Staff.Reload();
             vm.Log.Reload();

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -7,6 +8,7 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TelviRel.Services;
 using TelviRel.ViewModels;
 using Avalonia.Interactivity;
 using System;
@@ -35,14 +37,19 @@ public partial class MainWindow : Window
       Width = 800;
       Height = 600;
     }
-    // Операторская утилита не должна молча исчезать из-за быстрого прокола интерфейсного события.
-    Dispatcher.UIThread.UnhandledException += (_, args) => { vm.Errors.Add(args.Exception); args.Handled = true; };
+    DataContext = vm;
+    LogOpened();
     bool exitAllowed = false;
     vm.ExitRequested += () => { exitAllowed = true; Close(); };
     // The window can only close after ExitRequested sets this flag. Every other close attempt,
-    // including a user close, is cancelled, so the station stays up.
-    Closing += (_, args) => { if (!exitAllowed) args.Cancel = true; };
-    DataContext = vm;
+    // including a user close, is cancelled and routed to the exit command, so the station stays up.
+    Closing += (_, args) => { if (exitAllowed) return; args.Cancel = true; vm.ExitCommand.Execute(null); };
+    AttachTabs(vm);
+    DataGridHost.ItemTemplate = new FuncDataTemplate<PortViewModel>((_, _) => BuildBayCard());
+    OpenedBayHost.ItemTemplate = new FuncDataTemplate<PortViewModel>((_, _) => BuildBayRow());
+    SearchResults.ItemTemplate = new FuncDataTemplate<Models.ArchiveItem>((_, _) => BuildEntryRow());
+    JournalList.ItemTemplate = new FuncDataTemplate<Models.MessageItem>((_, _) => BuildMessageLine());
+    DeviceList.ItemTemplate = StaffList.ItemTemplate = new FuncDataTemplate<Models.DetailItem>((_, _) => BuildDetailRow());
     AddHandler(KeyDownEvent, (_, _) => vm.Access.ReportActivity(), RoutingStrategies.Tunnel);
     AddHandler(PointerPressedEvent, (_, _) => vm.Access.ReportActivity(), RoutingStrategies.Tunnel);
     AddHandler(PointerWheelChangedEvent, (_, _) => vm.Access.ReportActivity(), RoutingStrategies.Tunnel);

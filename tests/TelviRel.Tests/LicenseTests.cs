@@ -13,7 +13,7 @@ public sealed class LicenseTests : IDisposable
 {
     readonly string _folder = Directory.CreateTempSubdirectory("telvirel-license-").FullName;
 
-    static string StationKey => (string)typeof(StationLicense)
+    internal static string StationKey => (string)typeof(StationLicense)
         .GetField("DefaultWindowsKey", BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!;
 
     /// <summary>A sysfs-like tree: a DMI uuid, placeholders, one onboard NIC and NICs to leave out.</summary>

@@ -2,6 +2,7 @@ using TelviRel;
 using Microsoft.Data.Sqlite;
 using TelviRel.Services;
 
+using Avalonia;
 using Avalonia.Headless;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,11 +11,12 @@ using Avalonia.Headless;
 
 namespace TelviRel.Tests;
 
-/// <summary>The headless Avalonia application the tests run under (the panel reads its page through it).</summary>
+/// <summary>The station's application, headless, for the window tests (the panel reads its page through it).</summary>
 public static class TestApp
 {
     public static Avalonia.AppBuilder BuildAvaloniaApp() =>
-        Avalonia.AppBuilder.Configure<Avalonia.Application>().UseHeadless(new Avalonia.Headless.AvaloniaHeadlessPlatformOptions());
+        Avalonia.AppBuilder.Configure<App>().UseSkia()
+            .UseHeadless(new Avalonia.Headless.AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>A temp folder with an archive chosen in the station's settings; removed on dispose.</summary>
