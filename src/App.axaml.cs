@@ -40,6 +40,7 @@ public partial class App : Application
         };
         _ = StartPanelAsync(panel);
         uploader.Start();
+        model.StartBays();
         _ = CarryOutCommandsAsync();
 
         void ShowMain()

@@ -5,8 +5,6 @@ namespace TelviRel.Services;
 /// <summary>Перевод записей архива в другие форматы через ffmpeg.</summary>
 public static class MediaTools
 {
-    private static string Executable => OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
-
     /// <summary>Есть ли ffmpeg в PATH.</summary>
     public static bool ConverterAvailable() => FindConverter() != null;
 
@@ -65,7 +63,10 @@ public static class MediaTools
         return target;
     }
 
-    private static string? FindConverter() =>
+    private static string? FindConverter() => FindProgram("ffmpeg");
+
+    /// <summary>Полный путь программы из PATH, или null.</summary>
+    internal static string? FindProgram(string name) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-        .Select(dir => Path.Combine(dir, Executable)).FirstOrDefault(File.Exists);
+        .Select(dir => Path.Combine(dir, OperatingSystem.IsWindows() ? name + ".exe" : name)).FirstOrDefault(File.Exists);
 }

@@ -16,6 +16,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 	readonly WebPanel? _panel;
 	readonly DispatcherTimer _timer;
 	readonly AccessGuard _guard;
+	readonly BayService _bayService;
 	int _wantedTab;
 	Action? _afterUnlock;
 	/// <summary>Снимая галочку, оператор приостанавливает новые копирования.</summary>
@@ -60,6 +61,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 		Login = new LoginViewModel(() => RootUri);
 		Columns = Math.Clamp(settings.BaysPerRow, 2, 6);
 		for (var slot = 1; slot <= Math.Clamp(settings.BayCount, 6, 30); slot++) Bays.Add(new PortViewModel(slot));
+		// The one gate above every copy: the licence and the operator's pause.
+		_bayService = new BayService(dbPath, Bays.Count,
+			() => !License.AllowsBackup ? "нет лицензии на копирование" : !IsEnabled ? "сбор на паузе" : null);
+		_bayService.Changed += bay => Dispatcher.UIThread.Post(() => {
+			Bays[bay.Slot - 1].Apply(bay);
+			FollowBays();
+		});
 		RefreshStatus();
 		_timer = new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, (_, _) => Tick(DateTime.Now));
 	}
@@ -128,17 +136,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 		else Ask(0, () => ExitRequested?.Invoke());
 	}
 
+	/// <summary>Начинает следить за окнами сбора.</summary>
+	internal void StartBays() => _bayService.Start();
+
 	[RelayCommand] void OpenBay(PortViewModel port) {
 		OpenedBays.Clear();
 		OpenedBays.Add(port);
 		BayVisible = true;
-		SelectedDeviceDisplay = port.DeviceName;
+		FollowBays();
 	}
 
 	[RelayCommand] void CloseBay() {
 		BayVisible = false;
 		OpenedBays.Clear();
-		SelectedDeviceDisplay = "";
+		FollowBays();
 	}
 
 	public void ShowError(Exception error) {
@@ -163,11 +174,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 		RootUri = $"{(settings.WebSsl ? "https" : "http")}://{Environment.MachineName.ToLowerInvariant()}:{WebPanel.Port(settings)}/";
 		ClientsInfo = _panel is null ? "" : $"веб: {_panel.KeysInUse}";
 		StatusText = IsEnabled ? License.Badge : "сбор на паузе";
-		SessionsInfo = $"{Bays.Count(b => b.IsOccupied)}/{Bays.Count}";
-		Activity = Bays.Any(b => b.StateText == BayStates.Copying) ? BayStates.Copying : "ожидание";
+		FollowBays();
 	}
 
-	public void Dispose() => _timer.Stop();
+	/// <summary>Строка состояния по окнам сбора: занятые окна, идёт ли копирование, открытая камера.</summary>
+	void FollowBays() {
+		SessionsInfo = $"{Bays.Count(b => b.IsOccupied)}/{Bays.Count}";
+		Activity = Bays.Any(b => b.StateText == BayStates.Copying) ? BayStates.Copying : "ожидание";
+		SelectedDeviceDisplay = OpenedBays.FirstOrDefault() is { } bay ? $"окно {bay.BayLabel}: {bay.DeviceName} — {bay.StateText}" : "";
+	}
+
+	public void Dispose() {
+		_timer.Stop();
+		_bayService.Dispose();
+	}
 }
 
 /// <summary>Доступ к закрытым разделам: учётная запись, пароль и подсказка к полю ввода.</summary>
