@@ -95,6 +95,8 @@ public sealed class BayService(string dbPath, int bayCount, Func<string?> refusa
         try
         {
             Publish(bay, BayStates.Copying, "подготовка", 0);
+            // A station's first copy makes its archive; a folder that is not the archive stops it.
+            using (ArchiveGuard.Open(root, true, true, settings)) { }
             Clean(settings);
             if (!MakeRoom(settings, root))
             {

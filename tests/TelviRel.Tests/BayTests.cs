@@ -131,16 +131,18 @@ public sealed class BayTests : IDisposable
     }
 
     [Fact]
-    public void DeleteAfterCopyEmptiesCamera()
+    public void DeleteAfterCopyEmptiesCameraIntoNewArchive()
     {
-        Change(s => s.DeleteVideoAfterCopy = true);
+        var fresh = Path.Combine(_archive.Folder, "fresh");
+        Change(s => (s.DeleteVideoAfterCopy, s.BackupRoot) = (true, fresh));
         var camera = Camera("SN-400", "DCIM/a.mp4", "b.wav");
         var (service, _, slot) = Dock(camera);
 
         service.Copy(slot);
 
         Assert.Equal([Markers.CardId], Directory.GetFiles(camera, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
-        Assert.True(File.Exists(Path.Combine(_archive.Root, "SN-400", "DCIM", "a.mp4")));
+        Assert.True(File.Exists(Path.Combine(fresh, "SN-400", "DCIM", "a.mp4")));
+        Assert.True(File.Exists(Path.Combine(fresh, Markers.Archive)));
     }
 
     [Fact]
