@@ -104,8 +104,7 @@ public sealed class BayService(string dbPath, int bayCount, Func<string?> refusa
                 if (settings.AlarmSound) StationSound.Alarm();
                 return;
             }
-            var total = Math.Max(1, FileCopier.EnumerateDirectories(camera.Path, () => { })
-                .Sum(dir => Directory.GetFiles(dir).Count(f => !Markers.IsService(Path.GetFileName(f)))));
+            var total = Math.Max(1, FileCopier.CountFiles(camera.Path, () => { }));
             var copied = new List<bool>();
             var folder = Path.Combine(root, string.Concat(device.Serial.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)));
             var result = FileCopier.Copy(camera.Path, folder, DateTime.Now.ToString("yyyyMMdd_HHmmss"),

@@ -44,8 +44,7 @@ public static class FileCopier
         {
             StationLog.Write($"Не удалось открыть папку назначения {destRoot}", ex);
             var errors = 0;
-            var total = EnumerateDirectories(sourceRoot, () => errors++)
-                .Sum(dir => Directory.GetFiles(dir).Count(f => !Markers.IsService(Path.GetFileName(f))));
+            var total = CountFiles(sourceRoot, () => errors++);
             // Every countable source file is reported as failed, plus walk errors, and never fewer
             // than one, so a destination that cannot be opened never looks like a clean copy. Even
             // an empty drive yields 1.
@@ -194,6 +193,10 @@ public static class FileCopier
         }
         return null;
     }
+
+    /// <summary>Число файлов дерева без служебных.</summary>
+    internal static int CountFiles(string root, Action onError) => EnumerateDirectories(root, onError)
+        .Sum(dir => Directory.GetFiles(dir).Count(f => !Markers.IsService(Path.GetFileName(f))));
 
     internal static IEnumerable<string> EnumerateDirectories(string root, Action onError)
     {

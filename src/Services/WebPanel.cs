@@ -48,7 +48,7 @@ public sealed class WebPanel(string dbPath)
         WebApi.Map(app, Authorized, Ticketed, IssueTicket, dbPath);
         await app.StartAsync();
         _app = app;
-        _boundPort = new Uri(app.Urls.First().Replace("0.0.0.0", "localhost").Replace("[::]", "localhost")).Port;
+        _boundPort = new Uri(app.Urls.First()).Port;
     }
 
     public async Task StopAsync()
