@@ -18,6 +18,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 	readonly AccessGuard _guard;
 	readonly BayService _bayService;
 	int _wantedTab;
+	int _ticks;
 	Action? _afterUnlock;
 	/// <summary>Снимая галочку, оператор приостанавливает новые копирования.</summary>
 	[ObservableProperty] bool _isEnabled = true;
@@ -68,6 +69,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 			Bays[bay.Slot - 1].Apply(bay);
 			FollowBays();
 		});
+		ReadStorage();
 		RefreshStatus();
 		_timer = new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, (_, _) => Tick(DateTime.Now));
 	}
@@ -164,13 +166,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 			AccessExpired?.Invoke();
 		}
 		foreach (var bay in Bays) bay.Tick(now);
+		// The storage check opens the archive and writes a probe file, so it runs every 30 s only.
+		if (++_ticks % 15 == 0) ReadStorage();
 		RefreshStatus();
+	}
+
+	void ReadStorage() {
+		var storage = StorageState.Read(Services.Settings.Load().ResolveBackupRoot());
+		MediaStateInfo = storage.Available ? $"{storage.Free / (1L << 30)} ГБ своб." : "нет архива";
 	}
 
 	void RefreshStatus() {
 		var settings = Services.Settings.Load();
-		var storage = StorageState.Read(settings.ResolveBackupRoot());
-		MediaStateInfo = storage.Available ? $"{storage.Free / (1L << 30)} ГБ своб." : "нет архива";
 		RootUri = $"{(settings.WebSsl ? "https" : "http")}://{Environment.MachineName.ToLowerInvariant()}:{WebPanel.Port(settings)}/";
 		ClientsInfo = _panel is null ? "" : $"веб: {_panel.KeysInUse}";
 		StatusText = IsEnabled ? License.Badge : "сбор на паузе";
