@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -15,6 +16,8 @@ namespace TelviRel;
 /// </summary>
 public partial class App : Application
 {
+    private static PosixSignalRegistration? _sigterm;
+
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     public override void OnFrameworkInitializationCompleted()
@@ -36,8 +39,15 @@ public partial class App : Application
         desktop.Exit += (_, _) =>
         {
             uploader.Dispose();
-            panel.StopAsync().GetAwaiter().GetResult();
+            // Off the UI thread: the panel's stop resumes on the context it was awaited on.
+            Task.Run(panel.StopAsync).GetAwaiter().GetResult();
         };
+        // The panel's host takes SIGTERM for itself; the station ends on it as on an exit.
+        _sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
+        {
+            signal.Cancel = true;
+            Dispatcher.UIThread.Post(() => desktop.Shutdown());
+        });
         _ = StartPanelAsync(panel);
         uploader.Start();
         model.StartBays();

@@ -182,6 +182,8 @@ public sealed class FtpUploader(string dbPath, Func<bool> allowsBackup) : IDispo
 
     public void Dispose()
     {
+        // A shutdown that closes the window runs the exit twice; the second call finds it done.
+        if (_stop.IsCancellationRequested) return;
         _stop.Cancel();
         _loop?.Wait(TimeSpan.FromSeconds(30));
         _stop.Dispose();

@@ -97,7 +97,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 
 	public void AskForTab(int tab) => Ask(tab, null);
 
-	public void AskForLicense() => Ask(0, () => License.OpenCommand.Execute(null));
+	// 5 is «Настройки», the tab that holds the licence panel.
+	public void AskForLicense() => Ask(5, () => License.OpenCommand.Execute(null));
 
 	void Ask(int tab, Action? afterUnlock) {
 		_wantedTab = tab;

@@ -233,6 +233,7 @@ public partial class MainWindow : Window
     // Without access the button asks for a licence instead of opening it.
     if (!vm.AccessAllowed) { vm.AskForLicense(); return; }
     vm.License.OpenCommand.Execute(null);
+    Tabs.SelectedItem = SettingsTab;
   }
   async void SaveLicenseRequest_Click(object? sender, RoutedEventArgs args)
   {

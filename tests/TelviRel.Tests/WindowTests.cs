@@ -72,6 +72,20 @@ public sealed class WindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void ActivateOpensTheLicenceTabLockedAndUnlocked()
+    {
+        var (window, model, tabs) = Open("secret");
+        Click(window, model.License.Badge);
+        Find<TextBox>(window, "PasswordBox").Text = "secret";
+        Click(window, "Войти");
+        Assert.Same(Find<TabItem>(window, "SettingsTab"), tabs.SelectedItem);
+
+        tabs.SelectedIndex = 0;
+        Click(window, model.License.Badge);
+        Assert.Same(Find<TabItem>(window, "SettingsTab"), tabs.SelectedItem);
+    }
+
+    [AvaloniaFact]
     public void OnScreenKeyTypesIntoFocusedField()
     {
         var (window, _, tabs) = Open();
