@@ -54,7 +54,12 @@ public sealed class BayService(string dbPath, int bayCount, Func<string?> refusa
             Publish(bay, BayStates.Free, "", 0);
         }
         foreach (var camera in present.Where(p => _bays.All(b => b.Camera?.Path != p.Path)))
-            if (Dock(camera) is { } slot) Admit(_bays[slot - 1]);
+            try { if (Dock(camera) is { } slot) Admit(_bays[slot - 1]); }
+            // A camera whose id cannot be read is left out; the others still dock.
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                StationLog.Once("bay " + camera.Path, "Не удалось опросить окна сбора: " + e.Message);
+            }
         foreach (var bay in _bays.Where(b => b.Snapshot.State == BayStates.Waiting && b.Copying == null))
             Admit(bay);
     }
@@ -123,7 +128,7 @@ public sealed class BayService(string dbPath, int bayCount, Func<string?> refusa
             new ActionLog(dbPath).Write("сбор", $"окно {slot}: камера {Name(device)}: скопировано файлов {result.Files} " +
                 $"({result.Bytes / 1048576.0:0.0} МБ), уже были в архиве {result.Archived.Count - result.Files}, сбоев {result.Failed}");
             if (result.Failed == 0 && settings.DeleteVideoAfterCopy)
-                foreach (var source in result.Archived.Keys) File.Delete(source);
+                foreach (var source in result.Archived.Keys.Where(s => MediaKinds.FromPath(s) == MediaKind.Video)) File.Delete(source);
             Publish(bay, result.Failed == 0 ? BayStates.Done : BayStates.Failed,
                 result.Failed == 0 ? $"новых файлов {result.Files}" : $"не скопировано файлов {result.Failed}", 100);
             if (result.Failed > 0 && settings.AlarmSound) StationSound.Alarm();

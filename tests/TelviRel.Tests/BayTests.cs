@@ -87,10 +87,13 @@ public sealed class BayTests : IDisposable
     }
 
     [Fact]
-    public void WithoutLicenceCameraIsRegisteredAndNothingCopied()
+    public void WithoutLicenceCameraIsRegisteredAndNothingCopiedPastAnUnreadableOne()
     {
+        var unreadable = Mount("SN-EMPTY", "1m");
+        File.WriteAllText(Path.Combine(unreadable, Markers.CardId), "\n");
         Camera("SN-200", "a.mp4");
-        var service = new BayService(_archive.DbPath, 6, () => "нет лицензии на копирование");
+        var service = new BayService(_archive.DbPath, 6, () => "нет лицензии на копирование",
+            () => MediaManager.Cameras().OrderBy(c => c.Path != unreadable).ToList());
         var seen = new List<BaySnapshot>();
         service.Changed += seen.Add;
 
@@ -131,7 +134,7 @@ public sealed class BayTests : IDisposable
     }
 
     [Fact]
-    public void DeleteAfterCopyEmptiesCameraIntoNewArchive()
+    public void DeleteVideoAfterCopyLeavesOtherFilesAndMakesNewArchive()
     {
         var fresh = Path.Combine(_archive.Folder, "fresh");
         Change(s => (s.DeleteVideoAfterCopy, s.BackupRoot) = (true, fresh));
@@ -140,7 +143,7 @@ public sealed class BayTests : IDisposable
 
         service.Copy(slot);
 
-        Assert.Equal([Markers.CardId], Directory.GetFiles(camera, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.Equal([Markers.CardId, "b.wav"], Directory.GetFiles(camera, "*", SearchOption.AllDirectories).Select(Path.GetFileName).Order(StringComparer.Ordinal));
         Assert.True(File.Exists(Path.Combine(fresh, "SN-400", "DCIM", "a.mp4")));
         Assert.True(File.Exists(Path.Combine(fresh, Markers.Archive)));
     }
