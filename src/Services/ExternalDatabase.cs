@@ -38,7 +38,10 @@ public sealed class ExternalDatabase(Settings settings)
         }
     }
 
-    /// <summary>Отправляет записи с кодом станции; повторная отправка записи её обновляет.</summary>
+    /// <summary>
+    /// Отправляет записи с кодом станции; повторная отправка записи её обновляет. Номер удалённой
+    /// записи может достаться новой, поэтому обновляются все столбцы.
+    /// </summary>
     public async Task<ExternalResult> SendAsync(IReadOnlyList<CollectedFile> records, string stationCode)
     {
         if (ProviderError(settings.SqlKind) is { } error) return new(false, error);
@@ -54,7 +57,9 @@ public sealed class ExternalDatabase(Settings settings)
                     INSERT INTO collected_files (station, record_id, device_id, source_path, dest_path, size_bytes,
                         collected_at, shot_at, kind, important, note)
                     VALUES (@station, @id, @device, @source, @dest, @size, @collected, @shot, @kind, @important, @note)
-                    ON DUPLICATE KEY UPDATE important = VALUES(important), note = VALUES(note)
+                    ON DUPLICATE KEY UPDATE device_id = VALUES(device_id), source_path = VALUES(source_path),
+                        dest_path = VALUES(dest_path), size_bytes = VALUES(size_bytes), collected_at = VALUES(collected_at),
+                        shot_at = VALUES(shot_at), kind = VALUES(kind), important = VALUES(important), note = VALUES(note)
                     """, connection, transaction);
                 insert.Parameters.AddWithValue("@station", stationCode);
                 insert.Parameters.AddWithValue("@id", record.Id);

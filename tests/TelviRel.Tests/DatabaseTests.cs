@@ -8,32 +8,6 @@ public sealed class DatabaseTests : IDisposable
     string Db => _archive.DbPath;
 
     [Fact]
-    public void CameraIsRegisteredRenamedAndListedWithEmployeeAndDepartmentPath()
-    {
-        var top = _archive.Department("Управление", null);
-        var nested = _archive.Department("Отдел", top);
-        _archive.Department("Отдел", _archive.Department("Филиал", null));
-        var employee = _archive.Employee("Иванов", "100", nested);
-        using var registry = new DeviceRegistry(Db);
-
-        var first = registry.Register("SN-1", "CAM", "FW-1");
-        var again = registry.Register("SN-1", "CAM-2", null);
-        Assert.Equal((first.Id, first.FirstSeen, "CAM-2", "FW-1"), (again.Id, again.FirstSeen, again.Label, again.FirmwareId));
-        registry.Rename(first.Id, " Камера 1 ");
-        new StaffDirectory(Db).AssignDevice(first.Id, employee);
-
-        var listed = Assert.Single(registry.ListDevices());
-        Assert.Equal(("Камера 1", "Иванов", employee), (listed.Name, listed.EmployeeName, listed.EmployeeId));
-        Assert.Equal("Управление / Отдел", new StaffDirectory(Db).DepartmentPath(listed.DepartmentId));
-        Assert.Equal(2, new StaffDirectory(Db).Departments().Select(d => new StaffDirectory(Db).DepartmentPath(d.Id))
-            .Where(p => p.EndsWith("Отдел")).Distinct().Count());
-
-        registry.Rename(first.Id, "");
-        new StaffDirectory(Db).AssignDevice(first.Id, null);
-        Assert.Equal(("", null), (registry.ListDevices()[0].Name, registry.ListDevices()[0].EmployeeName));
-    }
-
-    [Fact]
     public void StaffAddedFoundUpdatedAndDeleted()
     {
         var staff = new StaffDirectory(Db);
@@ -89,49 +63,6 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal((MediaKind.Video, "SN-1-label", "Иванов", "100", "Управление / Отдел"),
             (row.Kind, row.CameraName, row.EmployeeName, row.PersonnelNo, row.Department));
         Assert.Equal([video], row.LoggedPaths);
-    }
-
-    [Fact]
-    public void ProtectAndNoteThroughLoggedPathThenDeleteSkipsProtected()
-    {
-        var camera = _archive.Camera("SN-1", null);
-        var kept = _archive.Collect(camera, "kept.mp4", DateTime.Now);
-        var removed = _archive.Collect(camera, "removed.mp4", DateTime.Now);
-        // The same file logged a second time under another spelling of its path.
-        var alias = Path.Combine(_archive.Root, "cam" + camera, ".", "kept.mp4");
-        new CollectionLog(Db).Record(camera, "/media/cam/kept.mp4", alias, 8, DateTime.Now.AddMinutes(-1), null, false, MediaKind.Video);
-        var search = new ArchiveSearch(Db);
-        var keptRow = search.Find(new ArchiveFilter { FileName = "kept" }, 10).Single();
-        Assert.Equal(2, keptRow.LoggedPaths.Count);
-
-        var log = new CollectionLog(Db);
-        log.SetImportant(alias, true);
-        log.SetNote(kept, "изъято");
-        keptRow = search.Find(new ArchiveFilter { FileName = "kept" }, 10).Single();
-        Assert.True(keptRow.File.Important);
-        Assert.Equal("изъято", keptRow.File.Note);
-
-        var result = search.Delete(search.Find(new ArchiveFilter(), 10));
-
-        Assert.Equal(new DeleteResult(1, 1, 0), result);
-        Assert.True(File.Exists(kept));
-        Assert.False(File.Exists(removed));
-        Assert.Equal([kept, alias], log.CollectedBetween(DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1), camera)
-            .Select(f => f.DestPath).Order().Reverse());
-    }
-
-    [Fact]
-    public void JournalReturnsEntriesBetweenDatesWithinLimit()
-    {
-        var log = new ActionLog(Db);
-        var before = DateTime.Now;
-        log.Write("сбор", "первая");
-        log.Write("сбор", "вторая");
-        log.Write("уборка", "третья");
-
-        Assert.Equal(["третья", "вторая"], log.Between(before, DateTime.Now, 2).Select(e => e.Message));
-        Assert.Empty(log.Between(before.AddDays(-2), before.AddDays(-1), 10));
-        Assert.Contains("уборка: третья", File.ReadAllText(Path.Combine(_archive.Root, StationLog.ArchiveName)));
     }
 
     [Fact]

@@ -94,13 +94,15 @@ public sealed class ServerTests : IDisposable
         var at = new DateTime(2026, 12, 13, 10, 0, 0);
         var file = new CollectedFile(7, 3, "/cam/a.mp4", "/archive/a.mp4", 5, at, null, false, MediaKind.Video, true, "изъято");
         Assert.Equal(1, (await database.SendAsync([file], "BC-07")).Sent);
-        Assert.True((await database.SendAsync([file with { Note = "вновь" }], "BC-07")).Ok);
+        // A new record that took the id of a deleted one.
+        var later = at.AddHours(1);
+        Assert.True((await database.SendAsync([file with { DestPath = "/archive/b.wav", CollectedAt = later, Kind = MediaKind.Audio, Note = "вновь" }], "BC-07")).Ok);
 
         await using var connection = new MySqlConnection($"Server=127.0.0.1;Port={settings.SqlPort};Database={settings.SqlDatabase};User ID={settings.SqlUser};Password={settings.SqlPassword}");
         await connection.OpenAsync();
         await using var reader = await new MySqlCommand("SELECT station, record_id, dest_path, collected_at, kind, note FROM collected_files", connection).ExecuteReaderAsync();
         Assert.True(await reader.ReadAsync());
-        Assert.Equal(("BC-07", 7L, "/archive/a.mp4", at, "видео", "вновь"),
+        Assert.Equal(("BC-07", 7L, "/archive/b.wav", later, "аудио", "вновь"),
             (reader.GetString(0), reader.GetInt64(1), reader.GetString(2), reader.GetDateTime(3), reader.GetString(4), reader.GetString(5)));
         Assert.False(await reader.ReadAsync());
 

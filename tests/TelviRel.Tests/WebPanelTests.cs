@@ -83,6 +83,9 @@ public sealed class WebPanelTests : IAsyncLifetime
         var camera = _archive.Camera("SN-1", null);
         var kept = _archive.Collect(camera, "kept.mp4", DateTime.Now);
         var removed = _archive.Collect(camera, "removed.mp4", DateTime.Now);
+        // The same file logged a second time under another spelling of its path.
+        var alias = Path.Combine(_archive.Root, "cam" + camera, ".", "kept.mp4");
+        new CollectionLog(_archive.DbPath).Record(camera, "/media/cam/kept.mp4", alias, 8, DateTime.Now.AddMinutes(-1), null, false, MediaKind.Video);
 
         Assert.Equal(1, (await Post("/api/archive/protect", new { paths = new[] { "cam1/kept.mp4" } })).GetProperty("affected").GetInt32());
         await Post("/api/archive/note", new { paths = new[] { "cam1/kept.mp4" }, note = " изъято " });
@@ -93,6 +96,8 @@ public sealed class WebPanelTests : IAsyncLifetime
         Assert.True(File.Exists(kept));
         Assert.False(File.Exists(removed));
         Assert.Equal("изъято", (await Get("/api/search")).GetProperty("rows")[0].GetProperty("note").GetString());
+        Assert.Equal([kept, alias], new CollectionLog(_archive.DbPath).CollectedBetween(DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1), camera)
+            .Select(f => f.DestPath).Order().Reverse());
     }
 
     [Fact]
@@ -116,15 +121,28 @@ public sealed class WebPanelTests : IAsyncLifetime
     public async Task DevicesListedRenamedAndAssigned()
     {
         var camera = _archive.Camera("SN-1", null);
-        var employee = _archive.Employee("Иванов", "100", null);
+        var employee = _archive.Employee("Иванов", "100", _archive.Department("Отдел", _archive.Department("Управление", null)));
+        // Docked again: the same record, a new label, the firmware kept when the camera gives none.
+        using (var registry = new DeviceRegistry(_archive.DbPath))
+        {
+            registry.Register("SN-1", "CAM", "FW-1");
+            registry.Register("SN-1", "CAM-2", null);
+        }
 
         await Post($"/api/devices/{camera}/name", new { name = " Камера 1 " });
         await Post($"/api/devices/{camera}/employee", new { employeeId = employee });
 
         var devices = await Get("/api/devices");
-        var listed = devices.GetProperty("cameras")[0];
-        Assert.Equal(("Камера 1", "Иванов"), (listed.GetProperty("name").GetString(), listed.GetProperty("employeeName").GetString()));
+        var listed = Assert.Single(devices.GetProperty("cameras").EnumerateArray());
+        Assert.Equal((camera, "CAM-2", "FW-1", "Камера 1", "Иванов", "Управление / Отдел"), (listed.GetProperty("id").GetInt64(),
+            listed.GetProperty("label").GetString(), listed.GetProperty("firmwareId").GetString(), listed.GetProperty("name").GetString(),
+            listed.GetProperty("employeeName").GetString(), listed.GetProperty("department").GetString()));
         Assert.Equal("100", devices.GetProperty("staff")[0].GetProperty("no").GetString());
+
+        await Post($"/api/devices/{camera}/name", new { name = "" });
+        await Post($"/api/devices/{camera}/employee", new { employeeId = (long?)null });
+        listed = (await Get("/api/devices")).GetProperty("cameras")[0];
+        Assert.Equal(("", null), (listed.GetProperty("name").GetString(), listed.GetProperty("employeeName").GetString()));
     }
 
     [Fact]
@@ -144,9 +162,12 @@ public sealed class WebPanelTests : IAsyncLifetime
     [Fact]
     public async Task EventsBetweenDates()
     {
-        new ActionLog(_archive.DbPath).Write("сбор", "камера вставлена");
+        var log = new ActionLog(_archive.DbPath);
+        log.Write("сбор", "камера вставлена");
+        log.Write("уборка", "старые записи удалены");
         var today = (await Get($"/api/events?from={DateTime.Now:yyyy-MM-dd}&to={DateTime.Now:yyyy-MM-dd}")).EnumerateArray();
-        Assert.Contains(today, e => e.GetProperty("message").GetString() == "камера вставлена");
+        Assert.Equal(["старые записи удалены", "камера вставлена"], today.Select(e => e.GetProperty("message").GetString()).Take(2));
+        Assert.Contains("уборка: старые записи удалены", File.ReadAllText(Path.Combine(_archive.Root, StationLog.ArchiveName)));
         Assert.Empty((await Get($"/api/events?from={DateTime.Now.AddDays(-3):yyyy-MM-dd}&to={DateTime.Now.AddDays(-2):yyyy-MM-dd}")).EnumerateArray());
     }
 

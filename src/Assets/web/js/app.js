@@ -157,7 +157,11 @@ $('all').addEventListener('change', event => {
 $('protect').addEventListener('click', () => pick('/api/archive/protect', { on: true }));
 $('unprotect').addEventListener('click', () => pick('/api/archive/protect', { on: false }));
 $('save-note').addEventListener('click', () => pick('/api/archive/note', { note: $('note').value }));
-$('convert').addEventListener('click', () => pick('/api/archive/convert', { format: $('format').value }));
+// The list's refresh writes its own count, so the conversion's message is shown again after it.
+$('convert').addEventListener('click', async () => {
+  const data = await pick('/api/archive/convert', { format: $('format').value });
+  if (data) say($('archive-msg'), data.message || 'готово', data.ok === false);
+});
 $('delete').addEventListener('click', async () => {
   if (!confirm('Удалить отмеченные записи? Защищённые останутся.')) return;
   const data = await pick('/api/archive/delete', {});
@@ -229,9 +233,12 @@ $('staff-form').addEventListener('submit', async event => {
   event.preventDefault();
   const data = formData(event.target);
   data.id = data.id === '' ? null : Number(data.id);
-  if (await run($('staff-msg'), () => api('POST', '/api/staff', data))) { event.target.reset(); event.target.elements.id.value = ''; }
+  // The route answers a save with no body, so only an error (undefined) keeps the card.
+  if (await run($('staff-msg'), () => api('POST', '/api/staff', data)) !== undefined) event.target.reset();
   loadStaff();
 });
+// A reset leaves a hidden field's scripted value, so «Новый» clears the id itself.
+$('staff-form').addEventListener('reset', event => { event.target.elements.id.value = ''; });
 
 // Журнал.
 async function loadJournal() {
