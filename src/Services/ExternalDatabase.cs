@@ -32,7 +32,7 @@ public sealed class ExternalDatabase(Settings settings)
             await create.ExecuteNonQueryAsync();
             return new(true, $"подключение к {settings.SqlDatabase} на {settings.SqlHost} выполнено");
         }
-        catch (Exception e) when (e is MySqlException or SocketException or InvalidOperationException or ArgumentException)
+        catch (Exception e) when (Unreachable(e))
         {
             return new(false, "база недоступна: " + e.Message);
         }
@@ -77,11 +77,15 @@ public sealed class ExternalDatabase(Settings settings)
             await transaction.CommitAsync();
             return new(true, $"отправлено записей: {records.Count}", records.Count);
         }
-        catch (Exception e) when (e is MySqlException or SocketException or InvalidOperationException or ArgumentException)
+        catch (Exception e) when (Unreachable(e))
         {
             return new(false, "не удалось отправить записи: " + e.Message);
         }
     }
+
+    /// <summary>Сбой связи, входа или запроса; ArgumentException — негодные параметры подключения.</summary>
+    private static bool Unreachable(Exception e) =>
+        e is MySqlException or SocketException or InvalidOperationException or ArgumentException;
 
     private async Task<MySqlConnection> OpenAsync()
     {

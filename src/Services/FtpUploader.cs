@@ -23,8 +23,7 @@ public static class FtpSender
             using var client = Connect(settings);
             return new(true, $"вход выполнен, папка «{(Folder(settings) is { Length: > 0 } folder ? folder : "папка входа")}» доступна");
         }
-        catch (Exception e) when (e is FluentFTP.Exceptions.FtpException or IOException or SocketException
-                                      or TimeoutException or System.Security.Authentication.AuthenticationException)
+        catch (Exception e) when (Unreachable(e))
         {
             return new(false, "не удалось подключиться к " + settings.FtpHost + ": " + (e.InnerException ?? e).Message);
         }
@@ -47,13 +46,15 @@ public static class FtpSender
                 ? new(true, "отправлен " + remote)
                 : new(false, "сервер не принял " + remote);
         }
-        catch (Exception e) when (e is FluentFTP.Exceptions.FtpException or IOException or SocketException
-                                      or TimeoutException or UnauthorizedAccessException
-                                      or System.Security.Authentication.AuthenticationException)
+        catch (Exception e) when (Unreachable(e) || e is UnauthorizedAccessException)
         {
             return new(false, $"не отправлен {item.Path}: {(e.InnerException ?? e).Message}");
         }
     }
+
+    /// <summary>Сбой связи с сервером, входа или чтения файла.</summary>
+    private static bool Unreachable(Exception e) => e is FluentFTP.Exceptions.FtpException or IOException or SocketException
+        or TimeoutException or System.Security.Authentication.AuthenticationException;
 
     /// <summary>Папка из настроек: без начальной косой черты — внутри папки входа.</summary>
     private static string Folder(Settings settings) => settings.FtpFolder.Trim().TrimEnd('/');

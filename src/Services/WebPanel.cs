@@ -63,11 +63,7 @@ public sealed class WebPanel(string dbPath)
     /// <summary>Ключ для учётной записи администратора с верным паролем, иначе null.</summary>
     private string? Login(LoginBody body)
     {
-        var settings = Settings.Load();
-        var account = string.IsNullOrWhiteSpace(settings.AdminAccount) ? "admin" : settings.AdminAccount;
-        if (!string.Equals((body.Account ?? "").Trim(), account, StringComparison.OrdinalIgnoreCase)
-            || !PasswordGate.Matches(settings.PasswordHash, body.Password ?? ""))
-            return null;
+        if (!PasswordGate.Admits(Settings.Load(), body.Account ?? "", body.Password ?? "")) return null;
         var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         _keys[key] = DateTime.UtcNow;
         return key;

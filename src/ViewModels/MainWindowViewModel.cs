@@ -109,10 +109,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable 
 
 	/// <summary>Открывает разделы, если учётная запись и пароль администратора подошли.</summary>
 	[RelayCommand] void Unlock() {
-		var settings = Services.Settings.Load();
-		var account = string.IsNullOrWhiteSpace(settings.AdminAccount) ? "admin" : settings.AdminAccount;
-		if (!string.Equals(Access.Account.Trim(), account, StringComparison.OrdinalIgnoreCase)
-			|| !PasswordGate.Matches(settings.PasswordHash, Access.Password)) {
+		if (!PasswordGate.Admits(Services.Settings.Load(), Access.Account, Access.Password)) {
 			Access.Hint = "Учётная запись или пароль не подошли.";
 			return;
 		}
