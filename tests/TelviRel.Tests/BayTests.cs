@@ -41,13 +41,6 @@ public sealed class BayTests : IDisposable
         return root;
     }
 
-    static void Change(Action<Settings> change)
-    {
-        var settings = Settings.Load();
-        change(settings);
-        Assert.True(settings.Save(replace: true));
-    }
-
     (BayService Service, List<BaySnapshot> Seen, int Slot) Dock(string camera, string? refusal = null)
     {
         var service = new BayService(_archive.DbPath, 6, () => refusal);
@@ -59,7 +52,7 @@ public sealed class BayTests : IDisposable
     [Fact]
     public void DockedCameraIsCopiedOnceRecordedQueuedAndOldRecordsCleaned()
     {
-        Change(s => (s.FtpEnabled, s.KeepDays) = (true, 30));
+        TestArchive.Change(s => (s.FtpEnabled, s.KeepDays) = (true, 30));
         var old = _archive.Camera("OLD", null);
         var expired = _archive.Collect(old, "expired.mp4", DateTime.Now.AddDays(-40));
         var guarded = _archive.Collect(old, "guarded.mp4", DateTime.Now.AddDays(-40));
@@ -108,7 +101,7 @@ public sealed class BayTests : IDisposable
     public void AppendRefusesWithoutSpaceAndOverwriteFreesOldestUnprotected()
     {
         var root = Mount("big", "1100m");
-        Change(s => { Assert.True(s.SelectBackupRoot(root)); s.MinFreeGb = 1; });
+        TestArchive.Change(s => { Assert.True(s.SelectBackupRoot(root)); s.MinFreeGb = 1; });
         var device = _archive.Camera("OLD", null);
         string Old(string name, int megabytes, int daysAgo)
         {
@@ -126,7 +119,7 @@ public sealed class BayTests : IDisposable
         Assert.All(old, path => Assert.True(File.Exists(path)));
         Assert.False(Directory.Exists(Path.Combine(root, "SN-300")));
 
-        Change(s => s.StorageMode = StorageMode.Overwrite);
+        TestArchive.Change(s => s.StorageMode = StorageMode.Overwrite);
         service.Copy(slot);
         Assert.Equal(BayStates.Done, seen[^1].State);
         Assert.Equal([false, false, true, true], old.Select(File.Exists));
@@ -137,7 +130,7 @@ public sealed class BayTests : IDisposable
     public void DeleteVideoAfterCopyLeavesOtherFilesAndMakesNewArchive()
     {
         var fresh = Path.Combine(_archive.Folder, "fresh");
-        Change(s => (s.DeleteVideoAfterCopy, s.BackupRoot) = (true, fresh));
+        TestArchive.Change(s => (s.DeleteVideoAfterCopy, s.BackupRoot) = (true, fresh));
         var camera = Camera("SN-400", "DCIM/a.mp4", "b.wav");
         var (service, _, slot) = Dock(camera);
 

@@ -64,6 +64,14 @@ public sealed class TestArchive : IDisposable
         return path;
     }
 
+    /// <summary>Changes the stored settings, the archive folder included.</summary>
+    public static void Change(Action<Settings> change)
+    {
+        var settings = Settings.Load();
+        change(settings);
+        Assert.True(settings.Save(replace: true));
+    }
+
     /// <summary>Writes a file, creating its folders.</summary>
     public static string Write(string path, string text)
     {

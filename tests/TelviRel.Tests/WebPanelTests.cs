@@ -20,10 +20,7 @@ public sealed class WebPanelTests : IAsyncLifetime
     {
         // The page is read through Avalonia's assets, which the headless application sets up on its first dispatch.
         await Avalonia.Headless.HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WebPanelTests).Assembly).Dispatch(() => { }, default);
-        var settings = Settings.Load();
-        settings.WebPort = 0;
-        settings.PasswordHash = PasswordGate.Hash("secret");
-        Assert.True(settings.Save(replace: true));
+        TestArchive.Change(s => (s.WebPort, s.PasswordHash) = (0, PasswordGate.Hash("secret")));
         _panel = new WebPanel(_archive.DbPath);
         await _panel.StartAsync();
         _anonymous.BaseAddress = _client.BaseAddress = new Uri($"http://127.0.0.1:{WebPanel.Port(Settings.Load())}");

@@ -16,10 +16,7 @@ public sealed class WindowTests : IDisposable
 
     (MainWindow Window, MainWindowViewModel Model, TabControl Tabs) Open(string? password = null)
     {
-        var settings = Settings.Load();
-        settings.BayCount = 8;
-        settings.PasswordHash = password is null ? null : PasswordGate.Hash(password);
-        Assert.True(settings.Save(replace: true));
+        TestArchive.Change(s => (s.BayCount, s.PasswordHash) = (8, password is null ? null : PasswordGate.Hash(password)));
         var model = new MainWindowViewModel(null, null, _archive.DbPath);
         var window = new MainWindow(model);
         window.Show();
