@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         var tabs = this.FindControl<TabControl>("Tabs")!;
         var passwordBox = this.FindControl<TextBox>("PasswordBox")!;
         // Клик по порту открывает окно порта.
-        DataGridHost.AddHandler(PointerPressedEvent, (_, e) =>
+        BayHost.AddHandler(PointerPressedEvent, (_, e) =>
         {
             // Clicks are ignored while the password or port panel is open, so one panel cannot
             // open over the other.

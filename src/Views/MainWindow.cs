@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     // including a user close, is cancelled and routed to the exit command, so the station stays up.
     Closing += (_, args) => { if (exitAllowed) return; args.Cancel = true; vm.ExitCommand.Execute(null); };
     AttachTabs(vm);
-    DataGridHost.ItemTemplate = new FuncDataTemplate<PortViewModel>((_, _) => BuildBayCard());
+    BayHost.ItemTemplate = new FuncDataTemplate<PortViewModel>((_, _) => BuildBayCard());
     OpenedBayHost.ItemTemplate = new FuncDataTemplate<PortViewModel>((_, _) => BuildBayRow());
     SearchResults.ItemTemplate = new FuncDataTemplate<Models.ArchiveItem>((_, _) => BuildEntryRow());
     JournalList.ItemTemplate = new FuncDataTemplate<Models.MessageItem>((_, _) => BuildMessageLine());

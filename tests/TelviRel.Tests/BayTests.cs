@@ -178,7 +178,7 @@ public sealed class BayTests : IDisposable
         Assert.Equal((BayStates.Done, "SN-600"), (model.Bays[0].StateText, model.Bays[0].DeviceName));
         Assert.Equal("1/12", model.SessionsInfo);
 
-        var card = window.FindControl<ItemsControl>("DataGridHost")!.GetVisualDescendants().OfType<Border>().First(b => b.DataContext == model.Bays[0]);
+        var card = window.FindControl<ItemsControl>("BayHost")!.GetVisualDescendants().OfType<Border>().First(b => b.DataContext == model.Bays[0]);
         var point = card.TranslatePoint(new Point(20, 20), window)!.Value;
         window.MouseDown(point, MouseButton.Left);
         window.MouseUp(point, MouseButton.Left);

@@ -41,7 +41,7 @@ public sealed class WindowTests : IDisposable
         var (window, _, tabs) = Open();
         Settle();
         Assert.Equal(["Сбор", "Архив", "Камеры", "Сотрудники", "Журнал", "Настройки", "Доступ"], tabs.Items.Cast<TabItem>().Select(t => t.Header));
-        Assert.Equal(8, Find<ItemsControl>(window, "DataGridHost").ItemCount);
+        Assert.Equal(8, Find<ItemsControl>(window, "BayHost").ItemCount);
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "П-08");
     }
 
