@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             // Clicks are ignored while the password or port panel is open, so one panel cannot
             // open over the other.
             if (vm.PasswordVisible || vm.BayVisible) return;
-            if ((e.Source as Avalonia.Controls.Control)?.DataContext is not PortViewModel port) return;
+            if ((e.Source as Control)?.DataContext is not PortViewModel port) return;
             vm.OpenBayCommand.Execute(port);
         }, RoutingStrategies.Bubble);
         // The dispatcher handler is static and would keep this window and its view model alive

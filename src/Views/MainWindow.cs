@@ -74,12 +74,12 @@ public partial class MainWindow : Window
     tabs.SelectionChanged += (_, _) => vm.Access.BoxLost();
     AddHandler(PointerPressedEvent, (_, e) =>
     {
-      var node = e.Source as Avalonia.Visual;
+      var node = e.Source as Visual;
       while (node is not null)
       {
         // A press inside the password box leaves the label shown only while the tab headed
         // "Доступ" is selected. A press anywhere else, or on any other tab, reaches BoxLost.
-        if (node == passwordBox && tabs.SelectedItem is Avalonia.Controls.TabItem { Header: "Доступ" }) return;
+        if (node == passwordBox && tabs.SelectedItem is TabItem { Header: "Доступ" }) return;
         node = node.GetVisualParent();
       }
       vm.Access.BoxLost();
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
   void Build(Control osk, Panel keys)
   {
     keys.Children.Clear();
-    bool numeric = (_target as Control)?.Tag as string == "num";
+    bool numeric = _target?.Tag as string == "num";
     foreach (var row in numeric ? NumRows : _russian ? RuRows : EnRows)
     {
       var rowPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
