@@ -114,7 +114,7 @@ public static class StationLog
             {
                 // On a switch to this file, a log over 1 MB is cut down to its last 512 KB before
                 // appending.
-                if (_activePath != LocalPath && File.Exists(LocalPath) && new FileInfo(LocalPath).Length > 1024 * 1024)
+                if (_activePath != LocalPath && File.Exists(LocalPath) && new FileInfo(LocalPath).Length > MaxBytes)
                 {
                     using var f = new FileStream(LocalPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
                     f.Seek(-1024 * 512, SeekOrigin.End);
