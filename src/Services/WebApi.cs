@@ -316,8 +316,7 @@ public static class WebApi
                 using var zip = new ZipArchive(c.Response.Body, ZipArchiveMode.Create, leaveOpen: true);
                 foreach (var file in Directory.GetFiles(report))
                 {
-                    var entry = zip.CreateEntry(Path.GetFileName(file)).Open();
-                    await using var _ = entry;
+                    await using var entry = zip.CreateEntry(Path.GetFileName(file)).Open();
                     await using var source = File.OpenRead(file);
                     await source.CopyToAsync(entry);
                 }
@@ -502,12 +501,12 @@ public static class WebApi
             var queue = new FtpQueue(dbPath);
             // Retry returns how many deferred items went back into the queue. The message adds the
             // current queue length either way.
-            var from = queue.Retry();
+            var returned = queue.Retry();
             return Results.Json(new
             {
                 ok = true,
-                message = from > 0
-                    ? $"возвращено в очередь: {from}, всего ждёт {queue.Count()}"
+                message = returned > 0
+                    ? $"возвращено в очередь: {returned}, всего ждёт {queue.Count()}"
                     : $"отложенных нет, в очереди {queue.Count()}"
             });
         });
